@@ -7,7 +7,6 @@ using System.Data.OleDb;
 using System.Data;
 
 
-using SystemEx.Database;
 using NLog;
 
 namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib

@@ -1,4 +1,3 @@
-using WELNEVEL.LORRAVEX.Core;
 using WELNEVEL.SystemEx.Extension.StringExtensions;
 
 namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
@@ -6,7 +5,6 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
     using System;
     using System.Collections.Generic;
     using System.IO;
-    using global::WELNEVEL.LORRAVEX.Core.ViewModels.Views;
     using NLog;
 
     public class RegistrationListPageProducer : CustomPageProducer
