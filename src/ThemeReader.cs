@@ -166,6 +166,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib {
                 // rely on this layout.
                 zip.AddDirectory(themeInfo.Folder, themeInfo.ShortName);
                 zip.Save(outputPath);
+                result = true;
             }
             return result;
         }
@@ -189,7 +190,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib {
                 // directory entry seen, or null if the archive has none.
                 foreach (ZipEntry e in zip) {
                     if (e.IsDirectory) {
-                        themeName = e.FileName;
+                        themeName = e.FileName.TrimEnd('/');
                         if (Directory.Exists(Path.Combine(testedDirectory, themeName))) {
                             result = true;
                             break;
