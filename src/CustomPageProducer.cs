@@ -164,14 +164,15 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
         /// <summary>
         /// Receives the tag name (the text after "&lt;#" up to the first space or '&gt;') and its
         /// raw parameter strings, and returns the text that replaces the whole tag. The result is
-        /// rescanned from the start of the page, so any "&lt;#" in it is treated as a new tag.
+        /// scanned again, so any "&lt;#" in it is treated as a new tag; a tag given back unchanged
+        /// stays in the page and the scan goes on after it.
         /// </summary>
         public abstract string HandleTag(string tagString, List<string> tagParams);
 
         /// <summary>
         /// Text is only read and the expanded copy is returned. Each pass searches from the start
-        /// of the current text, so tags are resolved left to right, one per pass, until none
-        /// remain.
+        /// of the last replacement, or past a tag given back unchanged, so tags are resolved left
+        /// to right, one per pass, until none remain.
         /// </summary>
         protected virtual string HandleCustomTags(ref string Text)
         {
@@ -186,10 +187,15 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             while (FindCustomTag(ref theTextWithResolvedTags, ref TagBegin, ref TagEnd, out tagString, out TagParams))
             {
                 string strReplace = HandleTag(tagString, TagParams);
+                string tag = theTextWithResolvedTags.Substring(TagBegin, TagEnd - TagBegin);
                 // Example: in "a<#X p=1>b" TagBegin is 1 and TagEnd is 9, so Remove(1, 8) drops
                 // "<#X p=1>" and the replacement is inserted at index 1.
                 theTextWithResolvedTags = theTextWithResolvedTags.Remove(TagBegin, (TagEnd - TagBegin));
                 theTextWithResolvedTags = theTextWithResolvedTags.Insert(TagBegin, strReplace);
+                if (strReplace == tag)
+                {
+                    TagBegin = TagEnd;
+                }
             }
 
             string strOut = theTextWithResolvedTags;
@@ -199,15 +205,15 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
         }
 
         /// <summary>
-        /// Returns false with null outputs when no "&lt;#" remains. Otherwise it sets the bounds to
-        /// cover "&lt;#" through the closing '&gt;' and parses the tag. Exceptions from
+        /// Returns false with null outputs when no "&lt;#" remains from TagBegin on. Otherwise it
+        /// sets the bounds to cover "&lt;#" through the closing '&gt;' and parses the tag. Exceptions from
         /// EndOfCustomTagPos propagate and stop HandleCustomTags for the whole page.
         /// </summary>
         protected bool FindCustomTag(ref string HTML, ref int TagBegin, ref int TagEnd, out string tagString, out List<string> tagParams)
         {
             _logger.Trace("START");
 
-            TagBegin = HTML.IndexOf("<#");
+            TagBegin = HTML.IndexOf("<#", TagBegin);
             if (TagBegin == -1)
             {
                 tagString = null;

@@ -360,7 +360,6 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             for (int i = 0; i<tagParams.Count;i++)
             {
                 tag += " \"" + tagParams[i] + '\"';
-                i++;
             }
             tag += '>';
             return tag;
