@@ -73,7 +73,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             else
             {
                 if (!String.IsNullOrWhiteSpace(groupBy))
-                    SQ.Append(String.Format("WHERE (reg.{0}=head.fieldvalue) ", groupBy));
+                    SQ.Append(String.Format(" WHERE (reg.{0}=head.fieldvalue) ", groupBy));
             }
             if (!String.IsNullOrWhiteSpace(groupBy))
             {
@@ -118,7 +118,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
                 if (!String.IsNullOrWhiteSpace(groupBy))
                 {
-                    string heading = Row.Field<string>("headline");
+                    e.Group = Row.Field<string>("headline");
                 }
 
                 regListText.Add(e);

@@ -229,7 +229,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
         private string ExpandTagThemeTitle(List<string> tagParams)
         {
             _logger.Trace("START");
-            string result = null;
+            string result = "";
             if (Theme != null && global == false)
             {
                 result = ConvertSpecialCharactersToHTML(Theme.ThemeInfo.Title);
@@ -358,12 +358,53 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
         private string GroupFormatRegistrations(RegistrationList RegistrationList, string headFont, string font)
         {
-            throw new NotImplementedException("GroupFormatRegistrations");
+            string result = "";
+            for (int index = 0; index < RegistrationList.RegistrationItems.Count; index++)
+            {
+                ListRegistration registration = RegistrationList.RegistrationItems[index];
+                if (index == 0 || registration.Group != RegistrationList.RegistrationItems[index - 1].Group)
+                {
+                    result = result + "<P>" + FontFormat(headFont, "<B>" + ConvertSpecialCharactersToHTML(registration.Group) + "</B>") + "<BR>";
+                }
+                result = result + FontFormat(font, string.Format("<A HREF=\"{0}\">{1}</A>", UrlOfReg(registration.RegId, true), ConvertSpecialCharactersToHTML(registration.Name))) + "<BR>";
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// The text inside a FONT tag with the given attributes, or the text alone when there are none.
+        /// </summary>
+        private static string FontFormat(string font, string text)
+        {
+            if (string.IsNullOrWhiteSpace(font))
+            {
+                return text;
+            }
+            return string.Format("<FONT {0}>{1}</FONT>", font, text);
         }
 
         private string PictureFormatRegistrations(RegistrationList RegistrationList, int p, string pictureField)
         {
-            throw new NotImplementedException("PictureFormatRegistrations");
+            string result = "<TABLE BORDER=\"0\" CELLSPACING=\"0\" CELLPADDING=\"0\" ><TR>";
+            for (int index = 0; index < RegistrationList.RegistrationItems.Count; index++)
+            {
+                ListRegistration registration = RegistrationList.RegistrationItems[index];
+                if (index != 0 && index % p == 0)
+                {
+                    result = result + "</TR><TR>";
+                }
+                else if (index != 0)
+                {
+                    result = result + string.Format("<TD WIDTH=\"{0}\">&nbsp;</TD>", DISTANCE_BETWEEN_PICTURES);
+                }
+                string picture = new Registration(Theme.RegTable, registration.RegId, Theme).FieldByName(pictureField);
+                result = result + string.Format("<TD VALIGN=\"TOP\" ALIGN=\"CENTER\"><A HREF=\"{0}\"><IMG BORDER=0 SRC=\"{1}\"></A><BR>{2}</TD>",
+                    UrlOfReg(registration.RegId, true), picture, ConvertSpecialCharactersToHTML(registration.Name));
+            }
+            result = result + "</TR></TABLE>";
+
+            return result;
         }
 
         private static Logger _logger = LogManager.GetCurrentClassLogger();
