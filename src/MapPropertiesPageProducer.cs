@@ -58,10 +58,10 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
                 string strChildName = LoaderMDB.FieldByName("ChildName", mapsdata_row);
                 htmlPage = HandlePage(strMapId, strImageId, strKortNrDk, strChildName);
+                htmlPage = ExpandVirtualDirectories(htmlPage, true);
             }
             _logger.Trace("End");
 
-            htmlPage = ExpandVirtualDirectories(htmlPage, true);
             return htmlPage;
         }
 
@@ -554,6 +554,10 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                         else
                         {
                             sb.Append("Se eksempel: &nbsp;");
+                        }
+                        for (int j = 1; j <= intNumIcons; j++)
+                        {
+                            sb.AppendFormat("<A href=\"{0}\"><IMG BORDER=0 SRC=\"gtheme:\\{1}\"></A>&nbsp;", astrLinks[i, j], astrIcons[i, j]);
                         }
                     }
                     sb.Append("<TD><TD></TR>");
