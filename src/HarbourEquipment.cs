@@ -83,9 +83,13 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             _featureList = RegistrationPageProducer.CreateFeatureIcons(iconPath);
         }
 
+        /// <summary>
+        /// Selects every harbour while no feature is active; each active one's condition follows
+        /// the WHERE.
+        /// </summary>
         public string CreateSelectClause()
         {
-            var selectClause = new StringBuilder(" SELECT * FROM HAVNELISTE ");
+            var selectClause = new StringBuilder(" SELECT * FROM HAVNELISTE WHERE (1 = 1)");
             selectClause.Append(this.CreateWhereClause());
 
             return selectClause.ToString();
