@@ -256,11 +256,11 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                 }
                 else if (t.Name.Equals("Double", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    fieldVal = dataRow.Field<Double>(fieldName).ToString();
+                    fieldVal = dataRow.Field<Double?>(fieldName).ToString();
                 }
                 else if (t.Name.Equals("Decimal", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    fieldVal = dataRow.Field<Decimal>(fieldName).ToString();
+                    fieldVal = dataRow.Field<Decimal?>(fieldName).ToString();
                 }
                 else
                 {

@@ -495,7 +495,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
         private string FormatFloat(string formatFlt, float p)
         {
-            return p.ToString();
+            return p.ToString(formatFlt);
         }
 
         private string ExpandTagRegSound(List<string> tagParams)

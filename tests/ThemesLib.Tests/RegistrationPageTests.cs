@@ -11,9 +11,10 @@ namespace ThemesLib.Tests
             + "plain:<#REGFIELD FIELD=descr>\n"
             + "html:<#REGFIELD \"FIELD=descr\" HTML=TRUE>\n"
             + "text:<#REGFIELD FIELD=descr PLAINTEXT=TRUE>\n"
-            + "float:<#REGFIELD FIELD=depth FORMATFLOAT=0.0>\n"
+            + "float:<#REGFIELD FIELD=depth FORMATFLOAT=0.00>\n"
             + "extern:<#REGFIELD FIELD=Esok.info KEYFIELD=esokid>\n"
             + "<HIDEONNULL FIELD=empty>hidden <#REGFIELD FIELD=empty></HIDEONNULL>\n"
+            + "<HIDEONNULL FIELD=nodepth>no depth <#REGFIELD FIELD=nodepth FORMATFLOAT=0.00> m</HIDEONNULL>\n"
             + "<HIDEONNULL FIELD=Esok.info KEYFIELD=esokid>shown</HIDEONNULL>\n"
             + "<#REGGEOJUMP>\n"
             + "<img src=\"hdtheme:\\pictures\\a.jpg\"><a href=\"browse://Document=b.htm|Theme=fyr\">b</a>\n"
@@ -30,6 +31,7 @@ namespace ThemesLib.Tests
                 "INSERT INTO reg VALUES (4, 'Skagen', 11, 21, 'other.vbs', '', 0, '', 3, NULL)",
                 "INSERT INTO reg VALUES (5, 'Skagen', 11, 21, 'nofield.TPL', '', 0, '', 3, NULL)",
                 "INSERT INTO reg VALUES (6, 'Østhavn', 12.5, 22, 'scripts\\havne.vbs', '', 0, '', 3, 17)",
+                "ALTER TABLE reg ADD COLUMN nodepth REAL",
                 "CREATE TABLE Esok (esokid INTEGER, info TEXT)",
                 "INSERT INTO Esok VALUES (3, 'Fra esok')",
                 "CREATE TABLE Havneliste (Havne_Id INTEGER, x REAL, y REAL, foto1 TEXT, opr1 TEXT, plan TEXT, havnen TEXT, kran INTEGER, vand INTEGER)",
@@ -52,9 +54,10 @@ namespace ThemesLib.Tests
             Assert.Contains("plain:Hvid <i>fyr</i>\r\n\np&#229; n&#230;s\n", html);
             Assert.Contains("html:Hvid <i>fyr</i>\r\n\np&#229; n&#230;s\n", html);
             Assert.Contains("text:Hvid <i>fyr</i><P>p&#229; n&#230;s\n", html);
-            Assert.Contains("float:2.5\n", html);
+            Assert.Contains("float:" + 2.5.ToString("0.00") + "\n", html);
             Assert.Contains("extern:Fra esok\n", html);
             Assert.DoesNotContain("hidden", html);
+            Assert.DoesNotContain("no depth", html);
             Assert.Contains("\nshown\n", html);
             Assert.Contains("<#GEOJUMP \"X=10\" \"Y=20\" \"SYSTEM=\">", html);
             Assert.Contains("<img src=\"file://localhost/" + folder + "\\pictures\\a.jpg\">", html);
