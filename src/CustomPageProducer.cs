@@ -346,7 +346,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                 string tagParamNamePart = tagSplit[0];
                 if (tagParamNamePart.Equals(tagParamName, System.StringComparison.CurrentCultureIgnoreCase))
                 {
-                    result = tagSplit[1];
+                    result = tagSplit.Length > 1 ? tagSplit[1] : "";
                     if (tagSplit.Length > 2)
                     {
                         for (int j = 2; j < tagSplit.Length; j++)

@@ -203,6 +203,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             catch (OleDbException eSQL)
             {
                 _logger.ErrorException("OleDB Exception", eSQL);
+                throw;
             }
             return CustomersDS;
         }

@@ -248,17 +248,17 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             Dictionary<int, string> arrBlueHeadings = new Dictionary<int, string>();
             Dictionary<int, string> arrBlue = new Dictionary<int, string>();
             Dictionary<int, int> arrNumRedIcons = new Dictionary<int, int>();
-            string[,] arrRedIcons = new string[20, 100];
-            string[,] arrRedLinks = new string[20, 100];
+            string[,] arrRedIcons;
+            string[,] arrRedLinks;
             Dictionary<int, int> arrNumGreenIcons = new Dictionary<int, int>();
-            string[,] arrGreenIcons = new string[20, 100];
-            string[,] arrGreenLinks = new string[20, 100];
+            string[,] arrGreenIcons;
+            string[,] arrGreenLinks;
             Dictionary<int, int> arrNumRetIcons = new Dictionary<int, int>();
-            string[,] arrRetIcons = new string[20, 100];
-            string[,] arrRetLinks = new string[20, 100];
+            string[,] arrRetIcons;
+            string[,] arrRetLinks;
             Dictionary<int, int> arrNumBlueIcons = new Dictionary<int, int>();
-            string[,] arrBlueIcons = new string[20, 100];
-            string[,] arrBlueLinks = new string[20, 100];
+            string[,] arrBlueIcons;
+            string[,] arrBlueLinks;
             int intNumRed = 0;
             int intNumGreen = 0;
             int intNumRet = 0;
@@ -358,6 +358,18 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
             System.Data.DataTable dtReg = GlobalDatabase.LoadDataTable("reg");
             System.Data.DataView dvReg = new DataView(dtReg);
+
+            // A row for each note of the chart and a column for each registration, counted from 1.
+            int intMaxNotes = notekort_table.Rows.Count + 1;
+            int intMaxIcons = dtReg.Rows.Count + 1;
+            arrRedIcons = new string[intMaxNotes, intMaxIcons];
+            arrRedLinks = new string[intMaxNotes, intMaxIcons];
+            arrGreenIcons = new string[intMaxNotes, intMaxIcons];
+            arrGreenLinks = new string[intMaxNotes, intMaxIcons];
+            arrRetIcons = new string[intMaxNotes, intMaxIcons];
+            arrRetLinks = new string[intMaxNotes, intMaxIcons];
+            arrBlueIcons = new string[intMaxNotes, intMaxIcons];
+            arrBlueLinks = new string[intMaxNotes, intMaxIcons];
 
 
 

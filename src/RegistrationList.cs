@@ -117,7 +117,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                 externalRow = externalData.Tables[tableName];
                 _externalDataRows.Add(tableNameAndKeyField, externalRow);
             }
-            resultString = LoaderMDB.FieldByName(fieldName, externalRow.Rows[0]);
+            resultString = externalRow.Rows.Count > 0 ? LoaderMDB.FieldByName(fieldName, externalRow.Rows[0]) : null;
             _logger.Trace("End");
             return resultString;
         }

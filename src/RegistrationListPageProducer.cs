@@ -99,7 +99,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             }
 
             // expand below tags for list registration
-            if (tagString.Equals("LISTREGISTRATIONS", StringComparison.CurrentCultureIgnoreCase))
+            else if (tagString.Equals("LISTREGISTRATIONS", StringComparison.CurrentCultureIgnoreCase))
             {
                 result = ExpandTagListRegistrations(tagParams);
             }

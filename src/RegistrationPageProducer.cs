@@ -186,7 +186,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                                           ref int tagEnd)   // Found end pos. of tag
         {
             bool Result = true;
-            tagBegin = HTML.IndexOf(HIDEONNULL_END_TAG);
+            tagBegin = HTML.IndexOf(HIDEONNULL_END_TAG, StringComparison.CurrentCultureIgnoreCase);
             if (tagBegin == -1)
             {
                 return false;
@@ -445,7 +445,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                 }
                 catch (Exception)
                 {
-                    Result = "#RegField " + Field.ToUpper() + " value \"" + this.Registration.FieldByName(Field) +
+                    Result = "#RegField " + Field.ToUpper() + " value \"" + fieldValue +
                              "\" cannot be float formatted";
                 }
             }
@@ -745,7 +745,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                 string strFeatureIconPath = "";
                 string strFeatureIconAlt = "";
                 int j = i - intFirst;
-                if ((j % intBreak) == 0 && (j != 1))
+                if ((j % intBreak) == 0 && (j != 0))
                 {
                     Result.Append("<br>\n");
                 }

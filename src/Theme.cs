@@ -178,7 +178,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib {
             this._regTable = _database.LoadDataTable(Theme.REG_TABLE_NAME, PLACENAMES_TABLE_FIELD_NAME);
 
             // _linesTable stays null when the database has no lines table, and then neither
-            // GetLineShape nor GetAreaShape has any rows to read.
+            // GetLineShape nor GetAreaShape has any rows to read, and both return null.
             if (_database.HasTable(LINES_TABLE_NAME)) {
                 this._linesTable = _database.LoadDataTable(LINES_TABLE_NAME);
             }
@@ -200,6 +200,9 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib {
         /// </summary>
         public LineShape GetLineShape(int regId) {
             LineShape shape = null;
+            if (this._linesTable == null) {
+                return shape;
+            }
             // Field<int> and Field<double> cast the stored values, so regid must be stored as an
             // int and x and y as doubles, or the cast throws. The query is lazy.
             var points = (from r in this._linesTable.AsEnumerable() where r.Field<int>(Theme.REGTABLE_FIELD_REGID) == regId
@@ -221,6 +224,9 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib {
         /// </summary>
         public PolygonShape GetAreaShape(int regId) {
             PolygonShape shape = null;
+            if (_linesTable == null) {
+                return shape;
+            }
 
             var points = (from r in _linesTable.AsEnumerable()
                           where r.Field<int>(Theme.REGTABLE_FIELD_REGID) == regId

@@ -93,8 +93,8 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib {
                 }
 
             } catch (System.Exception ex) {
-                // Any exception ends the whole scan, not just the current theme, so themes after a
-                // failing one are missing from the result.
+                // An exception here, such as a missing shared folder, ends the whole scan, so
+                // themes after a failing one are missing from the result.
                 logger.ErrorException(null, ex);
             }
 
@@ -127,18 +127,23 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib {
                 themeInfo.Folder = Path.Combine(path.Trim(), thmName);
                 themeInfo.Title = iniFile.GetSetting(STHEME, "Title");
                 themeInfo.DLDCDId = iniFile.GetSetting(STHEME, "DLDCDId", string.Empty);// [THEME] DLDCDId= har ingen default.
-                // int.Parse throws FormatException on text such as "1a"; the exception propagates
-                // to the caller's catch.
-                themeInfo.Id = int.Parse(iniFile.GetSetting(STHEME, "Id", "0"));
-                themeInfo.Version = int.Parse(iniFile.GetSetting(STHEME, "Version", "0"));
-                // A missing ReadOnly key gives true; bool.Parse accepts only "true" or "false" in
-                // any case, so "1" throws.
-                themeInfo.ReadOnly = bool.Parse(iniFile.GetSetting(STHEME, "ReadOnly", "true"));
-                themeInfo.PartialUpdate = bool.Parse(iniFile.GetSetting(STHEME, "PartialUpdate", "false"));
+                // int.Parse throws FormatException on text such as "1a"; the catch below logs it
+                // and the theme is not added.
+                try {
+                    themeInfo.Id = int.Parse(iniFile.GetSetting(STHEME, "Id", "0"));
+                    themeInfo.Version = int.Parse(iniFile.GetSetting(STHEME, "Version", "0"));
+                    // A missing ReadOnly key gives true; bool.Parse accepts only "true" or "false" in
+                    // any case, so "1" throws.
+                    themeInfo.ReadOnly = bool.Parse(iniFile.GetSetting(STHEME, "ReadOnly", "true"));
+                    themeInfo.PartialUpdate = bool.Parse(iniFile.GetSetting(STHEME, "PartialUpdate", "false"));
 
-                // An empty CoorLabel makes Theme fall back to the default SRS.
-                themeInfo.CoorLabel = iniFile.GetSetting(STHEME, "CoorLabel", string.Empty);
-                themeInfo.ProgramVersion = int.Parse(iniFile.GetSetting(STHEME, "ProgramVersion", "0"));
+                    // An empty CoorLabel makes Theme fall back to the default SRS.
+                    themeInfo.CoorLabel = iniFile.GetSetting(STHEME, "CoorLabel", string.Empty);
+                    themeInfo.ProgramVersion = int.Parse(iniFile.GetSetting(STHEME, "ProgramVersion", "0"));
+                } catch (FormatException ex) {
+                    logger.ErrorException(file, ex);
+                    return false;
+                }
                 
                 themeInfo.GeoJumpIconFileName = iniFile.GetSetting(S_ICONS, "GeoJump");
                 themeInfo.VideoIconFileName = iniFile.GetSetting(S_ICONS, "Video");

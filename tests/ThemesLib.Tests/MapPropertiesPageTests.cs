@@ -39,6 +39,10 @@ namespace ThemesLib.Tests
         public void AChartPageByKeyShowsTheChartDataAndItsNotes()
         {
             var themes = GlobalTheme();
+            TestThemes.Execute(Path.Combine(themes.Root, "gtheme", "GTHEME.MDB"),
+                "WITH RECURSIVE n(i) AS (SELECT 100 UNION ALL SELECT i + 1 FROM n WHERE i < 119) INSERT INTO NoteKort SELECT i, '101' FROM n",
+                "INSERT INTO Noter SELECT noteid, 'r', 'Rød ' || noteid, 'Mere' FROM NoteKort WHERE noteid >= 100",
+                "INSERT INTO reg VALUES (15, 119, 1, 1, 'r.gif')");
             string gtheme = "file://localhost/" + Path.Combine(themes.Root, "gtheme") + "\\";
             string Icon(int regId, string icon) =>
                 "<A href=\"javascript:window.external.InvokeFromJSGeo('regid=" + regId + "')\"><IMG BORDER=0 SRC=\"" + gtheme + icon + "\"></A>&nbsp;";
@@ -55,6 +59,7 @@ namespace ThemesLib.Tests
             Assert.Contains(Warning("#FF0000", "Skydeomr&#229;de", "Skydning") + "<TR><TD WIDTH=412><FONT SIZE=2>Se eksempel: &nbsp;"
                 + Icon(11, "skyd.gif") + "<TD><TD></TR>", html);
             Assert.DoesNotContain("ude.gif", html);
+            Assert.Contains(Warning("#FF0000", "R&#248;d 119", "Mere") + "<TR><TD WIDTH=412><FONT SIZE=2>Se eksempel: &nbsp;" + Icon(15, "r.gif"), html);
             Assert.Contains(Warning("#007F00", "BEM&#198;RK", "Gr&#248;n") + "<TD><TD></TR>", html);
             Assert.Contains(Warning("#000000", "Sort", "M&#248;rk") + "<TD><TD></TR>", html);
             Assert.Contains(Warning("#0000FF", "Bl&#229;", "Vand") + "<TR><TD WIDTH=412><FONT SIZE=2>Se eksempler: &nbsp;"

@@ -31,6 +31,7 @@ namespace ThemesLib.Tests
                 "INSERT INTO reg VALUES (4, 'Skagen', 11, 21, 'other.vbs', '', 0, '', 3, NULL)",
                 "INSERT INTO reg VALUES (5, 'Skagen', 11, 21, 'nofield.TPL', '', 0, '', 3, NULL)",
                 "INSERT INTO reg VALUES (6, 'Østhavn', 12.5, 22, 'scripts\\havne.vbs', '', 0, '', 3, 17)",
+                "INSERT INTO reg VALUES (7, 'Skagen', 11, 21, 'page.TPL', '', 0, '', 8, NULL)",
                 "ALTER TABLE reg ADD COLUMN nodepth REAL",
                 "CREATE TABLE Esok (esokid INTEGER, info TEXT)",
                 "INSERT INTO Esok VALUES (3, 'Fra esok')",
@@ -64,6 +65,10 @@ namespace ThemesLib.Tests
             Assert.Contains("<a href=\"javascript:window.external.InvokeFromJSBrowseDocument('fyr','b.htm', false)\">", html);
             Assert.StartsWith("<HTML><head>" + CustomPageProducer.CSS_STYLE, html);
             Assert.Contains(CustomPageProducer.CSS_STYLE_DARK, html);
+
+            string unmatched = new RegistrationPageProducer(theme, 7, CustomPageProducer.DEFAULT_THEME_FILE_ENCODING_CODE, CssType.dark, themes.Root).HTMLDoc;
+            Assert.Contains("extern:\n", unmatched);
+            Assert.DoesNotContain("shown", unmatched);
         }
 
         [Fact]

@@ -34,6 +34,8 @@ namespace ThemesLib.Tests
 
             Directory.CreateDirectory(Path.Combine(personal, "Havn"));
             File.WriteAllText(Path.Combine(personal, "Havn", "theme.ini"), "[theme]\ntitle=Min havn\n");
+            Directory.CreateDirectory(Path.Combine(personal, "Bad"));
+            File.WriteAllText(Path.Combine(personal, "Bad", "theme.ini"), "[theme]\nReadOnly=1\n");
             var second = ThemeReader.LoadThemeInfos(themes.Shared, personal, TestThemes.Latin1);
 
             Assert.Equal(3, second.Count);

@@ -59,6 +59,10 @@ namespace ThemesLib.Tests
 
             Assert.Null(theme.GetLineShape(3));
             Assert.Null(theme.GetAreaShape(3));
+
+            Theme(themes, "nolines", "u32_ed50", withLines: false);
+            Assert.Null(themes.Open("nolines").GetLineShape(2));
+            Assert.Null(themes.Open("nolines").GetAreaShape(2));
         }
 
         [Fact]
@@ -104,17 +108,16 @@ namespace ThemesLib.Tests
         }
 
         [Fact]
-        public void DatabaseFailuresAreLoggedNotThrown()
+        public void DatabaseFailuresReachTheCaller()
         {
             var themes = new TestThemes();
             themes.Add("nodb", "Title=nodb");
-            Theme missing = themes.Open("nodb");
-            Assert.Null(missing.RegTable);
+            Assert.Throws<System.Data.OleDb.OleDbException>(() => themes.Open("nodb"));
             Assert.False(System.IO.File.Exists(System.IO.Path.Combine(themes.Shared, "nodb", "nodb.mdb")));
 
             Theme(themes, "t", "u32_ed50");
-            DataSet refused = themes.Open("t").ThemeDatabase.LoadData("SELECT * FROM nosuchtable", "nosuchtable");
-            Assert.Empty(refused.Tables);
+            Theme theme = themes.Open("t");
+            Assert.Throws<System.Data.OleDb.OleDbException>(() => theme.ThemeDatabase.LoadData("SELECT * FROM nosuchtable", "nosuchtable"));
         }
     }
 }
