@@ -129,12 +129,12 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                 {
                     if (c > 127)
                     {
-                        int charCode = (int)c;
+                        int charCode = c;
                         // One code point is mapped to a different code before encoding; every
                         // other non-ASCII character keeps its own code.
-                        if (c == (Char)(314))
+                        if (c == 314)
                         {
-                            charCode = (char)229;
+                            charCode = 229;
                         }
                         htmlEncodedText.Append(string.Format("&#{0};", charCode));
                     }
@@ -242,7 +242,6 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
             for (int i = TagStart + 1; i < HTML.Length; i++)
             {
-                char theChar = HTML[i];
                 if (HTML[i].Equals('<'))
                 {
                     throw new Exception("tag has a new \"<\" before \">\".");
@@ -492,7 +491,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             _logger.Trace("START");
 
             string str_url = m.ToString();
-            string url = str_url = m.ToString().Substring("href=\"geo://".Length, str_url.Length - "href=\"geo://".Length - 1);
+            string url = str_url.Substring("href=\"geo://".Length, str_url.Length - "href=\"geo://".Length - 1);
             str_url = string.Format("href=\"javascript:window.external.InvokeFromJSGeo('{0}')\"", url);
 
             _logger.Trace("END");

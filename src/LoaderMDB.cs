@@ -183,7 +183,6 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             try
             {
                 CustomersDS = new DataSet();
-                accessDataAdapter = null;
                 accessDataAdapter = new OleDbDataAdapter();
                 OleDbCommand accessSelectCommand = new OleDbCommand();
 
@@ -197,8 +196,6 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                 accessDataAdapter.FillSchema(CustomersDS, SchemaType.Source, table);
 
                 accessDataAdapter.Fill(CustomersDS);
-
-                DataTable CisTbl = CustomersDS.Tables[table];
             }
             catch (OleDbException eSQL)
             {

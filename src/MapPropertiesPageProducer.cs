@@ -54,7 +54,6 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                 DataRow mapsdata_row = mapProperties_table.Rows[0];
                 string strMapId = LoaderMDB.FieldByName("MapId", mapsdata_row);
                 string strImageId = LoaderMDB.FieldByName("ImageId", mapsdata_row);
-                string strMapType = LoaderMDB.FieldByName("MapType", mapsdata_row);
 
                 string strChildName = LoaderMDB.FieldByName("ChildName", mapsdata_row);
                 htmlPage = HandlePage(strMapId, strImageId, strKortNrDk, strChildName);
@@ -232,11 +231,6 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             StringBuilder sb = new StringBuilder();
             int cintMaxNumHarborPlans = 5;
             int cintMaxNumBridgeCharts = 5;
-            int cintMaxNumInternationalIntroductions = 5;
-            int cintMaxNumTextualWarnings = 5;
-            int cintMaxNumPictorialWarnings = 5;
-            int cintMaxNumSoundings = 5;
-            int cintMaxAreaPoints = 5;
             Dictionary<int, string> arrHarborPlans = new Dictionary<int, string>();
             Dictionary<int, string> arrBridgeCharts = new Dictionary<int, string>();
             Dictionary<int, string> arrGreenHeadings = new Dictionary<int, string>();
@@ -263,7 +257,6 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             int intNumGreen = 0;
             int intNumRet = 0;
             int intNumBlue = 0;
-            int intNumNotes = 0;
             Dictionary<int, double> arrCoordX = new Dictionary<int, double>();
             Dictionary<int, double> arrCoordY = new Dictionary<int, double>();
 
@@ -534,8 +527,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             sb.AppendLine("</TABLE>");
             sb.AppendLine("</CENTER>");
 
-            string esb = ConvertSpecialCharactersToHTML(sb.ToString());
-            return esb;
+            return ConvertSpecialCharactersToHTML(sb.ToString());
         }
 
 
@@ -631,8 +623,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
         private string DisplayUnknownMapType(string strMapType)
         {
-            string htmlPage = "";
-            htmlPage = String.Format("Unknown map type {0}. MapProperties table is broken.", strMapType);
+            string htmlPage = String.Format("Unknown map type {0}. MapProperties table is broken.", strMapType);
             return htmlPage;
         }
 

@@ -143,11 +143,6 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
         public List<ListRegistration> LoadRegistration(string iFilter, string groupBy, string orderBy)
         {
-            // Guess the filename for the theme.
-            string folder = Theme.ThemeInfo.Folder;
-            string filename = Theme.ThemeInfo.ShortName + ".mdb";
-            string databaseName = Path.Combine(folder, filename);
-
             this.RegistrationItems = Theme.LoadListRegistration(iFilter, groupBy, orderBy);
             return this.RegistrationItems;
         }

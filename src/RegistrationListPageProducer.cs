@@ -341,7 +341,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                 int index = rows * (column % columns) + column / columns;
                 if (index < RegistrationList.RegistrationItems.Count)
                 {
-                    ListRegistration registration = (ListRegistration)RegistrationList.RegistrationItems[index];
+                    ListRegistration registration = RegistrationList.RegistrationItems[index];
                     tr = tr + string.Format("<TD WIDTH={0} VALIGN=\"TOP\"><A HREF=\"{1}\">{2}</A></TD>", columnWidth, UrlOfReg(registration.RegId, true), ConvertSpecialCharactersToHTML(registration.Name));
                     tr = tr + string.Format("<TD WIDTH=\"{0}\">&nbsp;</TD>", DISTANCE_BETWEEN_COLUMNS);
                     result = result + tr;

@@ -481,8 +481,8 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             string Result = "";
             if (Text != null)
             {
-                string CR = ((char)13).ToString();
-                string LF = ((char)10).ToString();
+                string CR = "\r";
+                string LF = "\n";
 
 
                 Result = Text.Replace(CR, ""); // Because its only LF in HTML

@@ -189,8 +189,6 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib {
         /// database.
         /// </summary>
         public List<ListRegistration> LoadListRegistration(string iFilter, string groupBy, string orderBy) {
-            string thmPath = _themeInfo.ShortName + ".mdb";
-            string thmFile = Path.Combine(_themeInfo.Folder, thmPath);
             return _database.LoadRegList(iFilter, groupBy, orderBy);
         }
 
