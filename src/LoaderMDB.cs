@@ -32,14 +32,14 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
         public DataTable LoadDataTable(String tableName, string orderBy)
         {
-            string SQ = String.Format("SELECT * FROM {0} ORDER BY {1}", tableName, orderBy);
-            DataSet dSet = LoadData(SQ, tableName);
-            DataTable CisTbl = dSet.Tables[tableName];
-            return CisTbl;
+            string sql = String.Format("SELECT * FROM {0} ORDER BY {1}", tableName, orderBy);
+            DataSet dSet = LoadData(sql, tableName);
+            DataTable dataTable = dSet.Tables[tableName];
+            return dataTable;
         }
 
         /// <summary>
-        /// Grab Red in form of their visual id and name
+        /// Grab Reg in form of their visual id and name
         /// </summary>
         /// <param name="iFilter"></param>
         /// <param name="groupBy"></param>
@@ -48,55 +48,54 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
         public List<ListRegistration> LoadRegList(string iFilter, string groupBy, string orderBy)
         {
             string tableName = "Reg";
-            StringBuilder SQ = new StringBuilder(String.Format("SELECT reg.RegId, reg.name "));
+            StringBuilder sql = new StringBuilder(String.Format("SELECT reg.RegId, reg.name "));
 
             if (!String.IsNullOrWhiteSpace(groupBy))
             {
-                SQ.Append(String.Format(" ,reg.{0}", groupBy));
-                SQ.Append(String.Format(" ,head.headline", groupBy));
+                sql.Append(String.Format(" ,reg.{0}", groupBy));
+                sql.Append(String.Format(" ,head.headline", groupBy));
             }
 
-            SQ.Append(" FROM reg reg ");
+            sql.Append(" FROM reg reg ");
 
             if (!String.IsNullOrWhiteSpace(groupBy))
             {
-                SQ.Append(", headlines head");
+                sql.Append(", headlines head");
             }
 
             if (!String.IsNullOrWhiteSpace(iFilter))
             {
-                SQ.Append(" WHERE " + iFilter);
+                sql.Append(" WHERE " + iFilter);
 
                 if (!String.IsNullOrWhiteSpace(groupBy))
-                    SQ.Append(String.Format(" AND (reg.{0}=head.fieldvalue) ", groupBy));
+                    sql.Append(String.Format(" AND (reg.{0}=head.fieldvalue) ", groupBy));
             }
             else
             {
                 if (!String.IsNullOrWhiteSpace(groupBy))
-                    SQ.Append(String.Format(" WHERE (reg.{0}=head.fieldvalue) ", groupBy));
+                    sql.Append(String.Format(" WHERE (reg.{0}=head.fieldvalue) ", groupBy));
             }
             if (!String.IsNullOrWhiteSpace(groupBy))
             {
-                SQ.Append(String.Format(" ORDER BY reg.{0} ", groupBy));
+                sql.Append(String.Format(" ORDER BY reg.{0} ", groupBy));
                 if (!String.IsNullOrWhiteSpace(orderBy))
                 {
-                    SQ.Append(String.Format(" ,reg.{0}", orderBy));
+                    sql.Append(String.Format(" ,reg.{0}", orderBy));
                 }
             }
             else
             {
                 if (!String.IsNullOrWhiteSpace(orderBy))
                 {
-                    SQ.Append(String.Format(" ORDER BY {0}", orderBy));
+                    sql.Append(String.Format(" ORDER BY {0}", orderBy));
                 }
             }
-            string SQ2 = SQ.ToString();
-            DataSet dSet = LoadData(SQ2, tableName);
-            DataTable CisTbl = dSet.Tables[tableName];
+            DataSet dSet = LoadData(sql.ToString(), tableName);
+            DataTable dataTable = dSet.Tables[tableName];
 
             List<ListRegistration> regListText = new List<ListRegistration>();
-            Type t = CisTbl.Columns["RegId"].DataType;
-            foreach (System.Data.DataRow Row in CisTbl.AsEnumerable())
+            Type t = dataTable.Columns["RegId"].DataType;
+            foreach (System.Data.DataRow Row in dataTable.AsEnumerable())
             {
                 ListRegistration e;
                 if (t.Name.Equals("Int32", StringComparison.CurrentCultureIgnoreCase))
@@ -129,10 +128,10 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
         public DataTable LoadDataTable(String tableName)
         {
-            string SQ = String.Format("SELECT * FROM {0}", tableName);
-            DataSet dSet = LoadData(SQ, tableName);
-            DataTable CisTbl = dSet.Tables[tableName];
-            return CisTbl;
+            string sql = String.Format("SELECT * FROM {0}", tableName);
+            DataSet dSet = LoadData(sql, tableName);
+            DataTable dataTable = dSet.Tables[tableName];
+            return dataTable;
         }
 
         public bool HasTable(String tableName)
@@ -179,10 +178,10 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
         public DataSet LoadData(String SelectString, String table)
         {
-            DataSet CustomersDS = null;
+            DataSet dataSet = null;
             try
             {
-                CustomersDS = new DataSet();
+                dataSet = new DataSet();
                 accessDataAdapter = new OleDbDataAdapter();
                 OleDbCommand accessSelectCommand = new OleDbCommand();
 
@@ -193,16 +192,16 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                 accessDataAdapter.TableMappings.AddRange(new DataTableMapping[] {
                     new DataTableMapping("Table", table)});
 
-                accessDataAdapter.FillSchema(CustomersDS, SchemaType.Source, table);
+                accessDataAdapter.FillSchema(dataSet, SchemaType.Source, table);
 
-                accessDataAdapter.Fill(CustomersDS);
+                accessDataAdapter.Fill(dataSet);
             }
             catch (OleDbException eSQL)
             {
                 _logger.ErrorException("OleDB Exception", eSQL);
                 throw;
             }
-            return CustomersDS;
+            return dataSet;
         }
 
         public DataTable FillSimpleDataTable(DataTable dataTbl, String thmName)

@@ -541,11 +541,11 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
                 for (int i = 1; i <= intNumEntries; i++)
                 {
-                    string HeadNum = HTMLEncode(astrHeadlineArray[i]);
-                    string warningNum = HTMLEncode(astrTextArray[i]);
+                    string headline = HTMLEncode(astrHeadlineArray[i]);
+                    string warning = HTMLEncode(astrTextArray[i]);
 
                     sb.AppendFormat("<TR><TD WIDTH=412 BGCOLOR={0}><FONT SIZE=2 COLOR=#FFFFFF><B>{1}</B></FONT><TD><TD></TR>" +
-                        "<TR><TD WIDTH=412><FONT SIZE=2>{2}</FONT><TD><TD></TR>", strColor, HeadNum, warningNum);
+                        "<TR><TD WIDTH=412><FONT SIZE=2>{2}</FONT><TD><TD></TR>", strColor, headline, warning);
 
                     int intNumIcons = aintNumIcons[i];
                     if (intNumIcons > 0)

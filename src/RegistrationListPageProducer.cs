@@ -292,26 +292,26 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
             if (Theme != null && global == false)
             {
-                var RegistrationList = new RegistrationList(Theme, templatePath);
-                RegistrationList.LoadRegistration(filter, groupby, orderby);
+                var registrationList = new RegistrationList(Theme, templatePath);
+                registrationList.LoadRegistration(filter, groupby, orderby);
 
                 if (string.IsNullOrWhiteSpace(pictureField) == false)
                 {
-                    result = PictureFormatRegistrations(RegistrationList, int.Parse(columns), pictureField);
+                    result = PictureFormatRegistrations(registrationList, int.Parse(columns), pictureField);
                 }
                 else if (string.IsNullOrWhiteSpace(groupby) == false)
                 {
-                    result = GroupFormatRegistrations(RegistrationList, headFont, font);
+                    result = GroupFormatRegistrations(registrationList, headFont, font);
                 }
                 else
                 {
-                    result = TableFormatRegistrations(RegistrationList, int.Parse(columns),width.ParseInt(0));
+                    result = TableFormatRegistrations(registrationList, int.Parse(columns),width.ParseInt(0));
                 }
             }
             return result;
         }
 
-        private string TableFormatRegistrations(RegistrationList RegistrationList, int columns, int tableWidth)
+        private string TableFormatRegistrations(RegistrationList registrationList, int columns, int tableWidth)
         {
             string result = "";
             if (tableWidth == 0)
@@ -321,8 +321,8 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             int columnWidth = (tableWidth - (DISTANCE_BETWEEN_COLUMNS * columns - 1)) / columns;
             result = string.Format("<TABLE WIDTH=\"{0}\" BORDER=\"0\" CELLSPACING=\"0\" CELLPADDING=\"0\" ><TR>", tableWidth);
 
-            int rows = RegistrationList.RegistrationItems.Count / columns;
-            if (RegistrationList.RegistrationItems.Count % columns > 0)
+            int rows = registrationList.RegistrationItems.Count / columns;
+            if (registrationList.RegistrationItems.Count % columns > 0)
             {
                 rows++;
             }
@@ -339,9 +339,9 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                     tr = "";
                 }
                 int index = rows * (column % columns) + column / columns;
-                if (index < RegistrationList.RegistrationItems.Count)
+                if (index < registrationList.RegistrationItems.Count)
                 {
-                    ListRegistration registration = RegistrationList.RegistrationItems[index];
+                    ListRegistration registration = registrationList.RegistrationItems[index];
                     tr = tr + string.Format("<TD WIDTH={0} VALIGN=\"TOP\"><A HREF=\"{1}\">{2}</A></TD>", columnWidth, UrlOfReg(registration.RegId, true), ConvertSpecialCharactersToHTML(registration.Name));
                     tr = tr + string.Format("<TD WIDTH=\"{0}\">&nbsp;</TD>", DISTANCE_BETWEEN_COLUMNS);
                     result = result + tr;
@@ -356,13 +356,13 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             return result;
         }
 
-        private string GroupFormatRegistrations(RegistrationList RegistrationList, string headFont, string font)
+        private string GroupFormatRegistrations(RegistrationList registrationList, string headFont, string font)
         {
             string result = "";
-            for (int index = 0; index < RegistrationList.RegistrationItems.Count; index++)
+            for (int index = 0; index < registrationList.RegistrationItems.Count; index++)
             {
-                ListRegistration registration = RegistrationList.RegistrationItems[index];
-                if (index == 0 || registration.Group != RegistrationList.RegistrationItems[index - 1].Group)
+                ListRegistration registration = registrationList.RegistrationItems[index];
+                if (index == 0 || registration.Group != registrationList.RegistrationItems[index - 1].Group)
                 {
                     result = result + "<P>" + FontFormat(headFont, "<B>" + ConvertSpecialCharactersToHTML(registration.Group) + "</B>") + "<BR>";
                 }
@@ -384,13 +384,13 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             return string.Format("<FONT {0}>{1}</FONT>", font, text);
         }
 
-        private string PictureFormatRegistrations(RegistrationList RegistrationList, int p, string pictureField)
+        private string PictureFormatRegistrations(RegistrationList registrationList, int columns, string pictureField)
         {
             string result = "<TABLE BORDER=\"0\" CELLSPACING=\"0\" CELLPADDING=\"0\" ><TR>";
-            for (int index = 0; index < RegistrationList.RegistrationItems.Count; index++)
+            for (int index = 0; index < registrationList.RegistrationItems.Count; index++)
             {
-                ListRegistration registration = RegistrationList.RegistrationItems[index];
-                if (index != 0 && index % p == 0)
+                ListRegistration registration = registrationList.RegistrationItems[index];
+                if (index != 0 && index % columns == 0)
                 {
                     result = result + "</TR><TR>";
                 }

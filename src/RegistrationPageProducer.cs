@@ -404,12 +404,12 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             string Field = GetTagParam(tagParams, TAG_PARAM_FIELD);
             string formatFloat = GetTagParam(tagParams, TAG_PARAM_FORMATFLOAT);
             string KeyField = GetTagParam(tagParams, TAG_PARAM_KEYFIELD);
-            string PlaintText = GetTagParam(tagParams, TAG_PARAM_PLAINTEXT);
+            string PlainText = GetTagParam(tagParams, TAG_PARAM_PLAINTEXT);
             string isHTML = GetTagParam(tagParams, TAG_PARAM_HTML).ToUpper();
 
             SplitTableAndField(ref Field, ref tableName);
             if (!string.IsNullOrWhiteSpace(formatFloat) &&
-                PlaintText.Equals("TRUE", StringComparison.CurrentCultureIgnoreCase))
+                PlainText.Equals("TRUE", StringComparison.CurrentCultureIgnoreCase))
             {
                 throw new Exception(string.Format("Both {0} and {1} parameter in #RegField Tag",
                                                   TAG_PARAM_FORMATFLOAT, 
@@ -451,7 +451,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             }
             else
             {
-                if (PlaintText.Equals("TRUE", StringComparison.CurrentCultureIgnoreCase))
+                if (PlainText.Equals("TRUE", StringComparison.CurrentCultureIgnoreCase))
                 {
                     isHTML = "TRUE"; // Insert hard codeded so that HTMLchars are not converted to HTML chars.
                     Result = PlainTextHTMLFormat(fieldValue);
