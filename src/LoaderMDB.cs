@@ -48,12 +48,12 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
         public List<ListRegistration> LoadRegList(string iFilter, string groupBy, string orderBy)
         {
             string tableName = "Reg";
-            StringBuilder sql = new StringBuilder(String.Format("SELECT reg.RegId, reg.name "));
+            StringBuilder sql = new StringBuilder("SELECT reg.RegId, reg.name ");
 
             if (!String.IsNullOrWhiteSpace(groupBy))
             {
                 sql.Append(String.Format(" ,reg.{0}", groupBy));
-                sql.Append(String.Format(" ,head.headline", groupBy));
+                sql.Append(" ,head.headline");
             }
 
             sql.Append(" FROM reg reg ");

@@ -101,7 +101,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
                 int KeyDataInt;
                 bool IsInteger = Int32.TryParse(KeyDataString, out KeyDataInt);
-                StringBuilder sql = new StringBuilder(String.Format("SELECT * FROM {1} ", fieldName, tableName));
+                StringBuilder sql = new StringBuilder(String.Format("SELECT * FROM {0} ", tableName));
 
                 if (IsInteger)
                 {
