@@ -54,27 +54,27 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 
         public string GuiBasicsFolder
         {
-            get { return Path.Combine(_baseDir, "guibasics"); }
+            get { return Path.Combine(_baseDir, Theme.GUIBASIC_DIR); }
         }
 
         public string GuiMediaFolder
         {
-            get { return Path.Combine(_baseDir, "guimedia"); }
+            get { return Path.Combine(_baseDir, Theme.GUIMEDIA_DIR); }
         }
 
         public string ScriptsFolder
         {
-            get { return Path.Combine(_baseDir, "scripts"); }
+            get { return Path.Combine(_baseDir, Theme.SCRIPTS_DIR); }
         }
 
         public string UserIconFolder
         {
-            get { return Path.Combine(_baseDir, "usericon"); }
+            get { return Path.Combine(_baseDir, Theme.USERICON_DIR); }
         }
 
         public string GlobalThemeFolder
         {
-            get { return Path.Combine(_baseDir, "gtheme"); }
+            get { return Path.Combine(_baseDir, Theme.GLOBAL_THEME_DIR); }
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             {
                 if (_globalDatabase == null)
                 {
-                    string globalDBPath = Path.Combine(GlobalThemeFolder, "GTHEME.MDB");
+                    string globalDBPath = Path.Combine(GlobalThemeFolder, Theme.GLOBAL_THEME_MDA);
                     this._globalDatabase = new LoaderMDB(globalDBPath);
                 }
 
