@@ -3,19 +3,17 @@ using WELNEVEL.SystemEx.Localization;
 namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
 {
     /// <summary>
-    /// 棰樺瀷
+    /// Type of theme
     /// </summary>
     public enum ThemeTypeEnum
     {
         /// <summary>
-        /// 鍏变韩妯℃澘<br/>
-        /// share
+        /// Shared theme, from the shared folder
         /// </summary>
         [LocalizedDescriptionAttribute("THEME_ENUM_SHARE", typeof(TH))]
         share = 0,
         /// <summary>
-        /// 涓汉妯℃澘<br/>
-        /// user
+        /// Personal theme, from the user's own folder
         /// </summary>
         [LocalizedDescriptionAttribute("THEME_ENUM_USER", typeof(TH))]
         user = 1
