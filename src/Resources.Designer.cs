@@ -93,7 +93,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Caf√©.
+        ///   Looks up a localized string similar to Café.
         /// </summary>
         internal static string C_CAFE {
             get {
