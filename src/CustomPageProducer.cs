@@ -605,7 +605,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                 string[] splitStr = s.Split('=');
                 if (splitStr.Length == 2)
                 {
-                    if (splitStr[0].Trim().Equals("Document", System.StringComparison.CurrentCultureIgnoreCase))
+                    if (splitStr[0].Trim().Equals(BROWSE_TYPE_DOCUMENT, System.StringComparison.CurrentCultureIgnoreCase))
                     {
                         document = splitStr[1].Trim();
                         // The gtheme:\ prefix is matched with exact case here and marks the
@@ -616,7 +616,7 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
                             document = document.Substring(@"gtheme:\".Length);
                         }
                     }
-                    else if (splitStr[0].Trim().Equals("Theme", System.StringComparison.CurrentCultureIgnoreCase))
+                    else if (splitStr[0].Trim().Equals(BROWSE_TYPE_THEME, System.StringComparison.CurrentCultureIgnoreCase))
                     {
                         theme = splitStr[1].Trim();
                     }

@@ -137,9 +137,9 @@ namespace WELNEVEL.LORRAVEX.Plugins.ThemesLib
             return sb.ToString();
         }
 
-        private string AddURLParam(string s, string s2, string s3)
+        private string AddURLParam(string url, string name, string value)
         {
-            string result = s + "+" + s2 + "+" + s3;
+            string result = url + "+" + name + "+" + value;
             return result;
         }
 
