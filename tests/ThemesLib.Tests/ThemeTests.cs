@@ -61,8 +61,9 @@ namespace ThemesLib.Tests
             Assert.Null(theme.GetAreaShape(3));
 
             Theme(themes, "nolines", "u32_ed50", withLines: false);
-            Assert.Null(themes.Open("nolines").GetLineShape(2));
-            Assert.Null(themes.Open("nolines").GetAreaShape(2));
+            Theme noLines = themes.Open("nolines");
+            Assert.Null(noLines.GetLineShape(2));
+            Assert.Null(noLines.GetAreaShape(2));
         }
 
         [Fact]
